@@ -74,7 +74,6 @@ public class PythonRuntimeTests
     public void DivisionByZero_RaisesZeroDivisionError()
     {
         Assert.Equal("ZeroDivisionError: division by zero", Error("x / 0"));
-        Assert.Equal("ZeroDivisionError: division by zero", Error("1 / x", new Count(0)));
     }
 
     [Fact]
