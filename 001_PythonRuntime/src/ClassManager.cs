@@ -17,6 +17,8 @@ static unsafe class ClassManager
     static readonly Dictionary<Type, IntPtr> PythonTypes = [];
     static readonly HashSet<IntPtr> WrapperTypes = [];
 
+    // Slot ids are those of typeslots.h: nb_float, nb_int, nb_negative, nb_add, nb_subtract,
+    // nb_multiply, nb_true_divide, tp_richcompare, and below tp_dealloc.
     static readonly TypeSlot[] NumberSlots =
     [
         new(11, (IntPtr)(delegate* unmanaged<BorrowedReference, IntPtr>)&Float),
