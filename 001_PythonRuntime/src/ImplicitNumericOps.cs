@@ -45,10 +45,10 @@ static class ImplicitNumericOps<T>
         Conversion = ImplicitNumericOps.GetConversion(typeof(T))
                         ?? throw new InvalidOperationException($"{typeof(T)} has no implicit numeric conversion");
 
-        var reflectedType = Type.GetTypeCode(Conversion.ReturnType);
-        IntegralConversion = reflectedType != TypeCode.Single
-                          && reflectedType != TypeCode.Double
-                          && reflectedType != TypeCode.Decimal;
+        var returnTypeCode = Type.GetTypeCode(Conversion.ReturnType);
+        IntegralConversion = returnTypeCode != TypeCode.Single
+                          && returnTypeCode != TypeCode.Double
+                          && returnTypeCode != TypeCode.Decimal;
 
         ToDouble = BuildConversion<double>();
         // Decimal stays out of IntegralConversion, so its arithmetic runs on doubles. It still
@@ -309,8 +309,8 @@ static class ImplicitNumericOps<T>
     /// </summary>
     static bool TryToBigInteger(BorrowedReference integer, out BigInteger result)
     {
-        long? overflow = Runtime.PyLong_AsLongLong(integer);
-        if (overflow is { } value)
+        long? longValue = Runtime.PyLong_AsLongLong(integer);
+        if (longValue is { } value)
         {
             result = value;
             return true;
