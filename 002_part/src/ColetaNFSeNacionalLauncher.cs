@@ -20,8 +20,7 @@ internal static class ColetaNFSeNacionalLauncher
 
         // Both files must exist; either one missing shows the reinstall warning and exits with
         // code 1.
-        bool realFilesFound = File.Exists(pythonPath) && File.Exists(scriptPath);
-        if (!realFilesFound)
+        if (!File.Exists(pythonPath) || !File.Exists(scriptPath))
         {
             MessageBox.Show(
                 "Não encontrei os componentes locais do Coleta NFS-e Nacional. Reinstale o aplicativo pela versão mais recente.",
