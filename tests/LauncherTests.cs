@@ -49,7 +49,7 @@ public class LauncherTests
         string root = Path.GetDirectoryName(Path.GetDirectoryName(source))!;
         string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         string folder = Directory.CreateTempSubdirectory(prefix).FullName;
-        File.Copy(Path.Combine(root, "002_part", "bin", configuration, "net48", "ColetaNFSeNacionalLauncher.exe"),
+        File.Copy(Path.Combine(root, "src", "ColetaNFSeNacionalLauncher", "bin", configuration, "net48", "ColetaNFSeNacionalLauncher.exe"),
             Path.Combine(folder, "ColetaNFSeNacionalLauncher.exe"));
         Run("cp", "-r", Path.Combine(root, "stubs", "launcher") + "/.", folder).ExitCode();
         return folder;
